@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.IO.Ports;
 using System.IO;
@@ -417,6 +418,8 @@ namespace BTR_DLL
             return 0;
         }
 
+        // The receive handler logs on its own thread while a call may log: one entry at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void LogBTR(string str)
         {
             string folderPath = @"C:\Temp";

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using BtrStandIn;
 using Xunit;
 
@@ -129,6 +130,13 @@ namespace BTR_DLL.Tests
 
             BTRxfer.SendString(null);
             Assert.Matches(@"^\d\d-\d\d-\d{4}_\d\d-\d\d-\d\d : ERROR = SendString\(\) Param is null\.\n\n$", File.ReadAllText(LogPath));
+
+            // The receive handler logs on its own thread while a call logs: a rotation must not fail.
+            for (int i = 0; i < 20; i++)
+            {
+                File.WriteAllText(LogPath, new string('x', 500000));
+                Parallel.For(0, 4, _ => BTRxfer.SendString(null));
+            }
         }
 
         /// <summary>
