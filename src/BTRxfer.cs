@@ -228,6 +228,7 @@ namespace BTR_DLL
             }
             catch (System.Exception e)
             {
+                _ProgSend = false; //a failed upload must not keep the receive handler deaf
                 _Error = e.Message;
                 LogBTR("ERROR = " + _Error);
                 return 1;

@@ -102,6 +102,10 @@ namespace BTR_DLL.Tests
             WaitFor(() => BTRxfer.GetExecPerc() == 100);
 
             Assert.Equal(2, BTRxfer.SendEXEC("missing.bin"));
+            // An upload that fails on the closed exec port leaves the text port's echo followed.
+            Assert.Equal(1, BTRxfer.SendEXEC("exec.bin"));
+            Assert.Equal(0, BTRxfer.SendString("X"));
+            WaitFor(() => BTRxfer.ReturnedStrings.Count == 1);
         }
 
         [Fact]
