@@ -7,6 +7,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace BTR_DLL
 {
@@ -269,37 +270,39 @@ namespace BTR_DLL
                 return;
             }
 
-            // A line completes only when a read chunk ends in CR or LF; a chunk holding several
-            // lines is stored as one entry, and text after a mid-chunk return stays joined to the
-            // next line.
-            if (sp_in.EndsWith("\r") || sp_in.EndsWith("\n")) //a return char ends the line
+            // A line completes when it ends in CR or LF; each line of a read chunk is taken on its
+            // own, and text after the chunk's last return stays pending for the next chunk.
+            foreach (string line in Regex.Split(sp_in, @"(?<=\n|\r(?!\n))").Where(line => line != ""))
             {
-                _LastLine = _LastLine + sp_in;
-                _LastLine = _LastLine.Replace(" ", ""); //ex: " \n" - still a leftover space
-                // After spaces are stripped, a line of only CR, LF, or CRLF is discarded without
-                // advancing _CurrentLine.
-                if (_LastLine == "\n" || _LastLine == "\r\n" || _LastLine == "" || _LastLine == "\r")
+                if (line.EndsWith("\r") || line.EndsWith("\n")) //a return char ends the line
                 {
-                    LogBTR("_LastLine:    WAS BLANK");
-                    _LastLine = null; //start new
+                    _LastLine = _LastLine + line;
+                    _LastLine = _LastLine.Replace(" ", ""); //ex: " \n" - still a leftover space
+                    // After spaces are stripped, a line of only CR, LF, or CRLF is discarded without
+                    // advancing _CurrentLine.
+                    if (_LastLine == "\n" || _LastLine == "\r\n" || _LastLine == "" || _LastLine == "\r")
+                    {
+                        LogBTR("_LastLine:    WAS BLANK");
+                        _LastLine = null; //start new
+                    }
+                    else
+                    {
+                        // _CurrentLine counts every non-blank line echoed back, on top of the value
+                        // set by the last send, so it can be passed back to SendProgramSegment to
+                        // resume.
+                        _CurrentLine++;
+                        ReturnedStrings.Add(_LastLine);
+                        LogBTR("_CurrentLine: " + _CurrentLine.ToString());
+                        LogBTR("_LastLine:    " + _LastLine);
+                        _LastLine = null; //start new line
+                    }
                 }
                 else
                 {
-                    // _CurrentLine counts every non-blank line echoed back, on top of the value
-                    // set by the last send, so it can be passed back to SendProgramSegment to
-                    // resume.
-                    _CurrentLine++;
-                    ReturnedStrings.Add(_LastLine);
+                    _LastLine = _LastLine + line;
+                    LogBTR("DataReceived: " + line);
                     LogBTR("_CurrentLine: " + _CurrentLine.ToString());
-                    LogBTR("_LastLine:    " + _LastLine);
-                    _LastLine = null; //start new line
                 }
-            }
-            else
-            {
-                _LastLine = _LastLine + sp_in;
-                LogBTR("DataReceived: " + sp_in);
-                LogBTR("_CurrentLine: " + _CurrentLine.ToString());
             }
         }
 

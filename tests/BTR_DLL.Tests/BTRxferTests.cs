@@ -73,6 +73,18 @@ namespace BTR_DLL.Tests
             Assert.Equal(new[] { "N10G0X1\n", "N20G1Y2\r\n", "N30M30\n" }, BTRxfer.ReturnedStrings);
             Assert.Equal(3, BTRxfer.GetLineNum());
 
+            // Lines echoed while the port is closed come in one read with the next echo, and still
+            // count one each.
+            Assert.Equal(0, WithPath(program, BTRxfer.SendProgFile));
+            BTRxfer.CloseSP();
+            Thread.Sleep(500);
+            Assert.Equal(0, BTRxfer.OpenBTRCom());
+            IntPtr command = Marshal.StringToHGlobalUni("G0");
+            Assert.Equal(0, BTRxfer.SendStringPtr(command));
+            Marshal.FreeHGlobal(command);
+            WaitFor(() => BTRxfer.ReturnedStrings.Count == 7);
+            Assert.Equal(4, BTRxfer.GetLineNum());
+
             Assert.Equal(3, WithPath(Path.GetFullPath("missing.pun"), BTRxfer.SendProgFile));
             BTRxfer.CloseSP();
             Assert.Equal(2, WithPath(program, BTRxfer.SendProgFile));
