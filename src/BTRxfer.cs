@@ -219,12 +219,12 @@ namespace BTR_DLL
                         // only runs when at least one byte was read.
                         _ExecPercent = (_ExecCurrent * 100) / (int)fs.Length;
                     }
-                    // _ExecSent is set only after a full upload, which tells the receive handler
-                    // to start counting the echoed bytes.
+                    // _ExecSent is set only after a full upload of at least one byte, which tells
+                    // the receive handler to start counting the echoed bytes.
                     _ProgSend = false;
                     _ExecPercent = 0;
                     _ExecCurrent = 0;
-                    _ExecSent = true;
+                    _ExecSent = _ExecSize > 0; //an empty exec has nothing to load
                 }
             }
             catch (System.Exception e)
@@ -253,8 +253,7 @@ namespace BTR_DLL
                 // than collected as lines; percent is capped at 99 until the count reaches
                 // _ExecSize.
                 _ExecCurrent = _ExecCurrent + sp_in.Length;
-                // Throws DivideByZeroException if _ExecSize is 0, which can only happen after an
-                // empty exec file.
+                // _ExecSize is not 0 here, because an empty exec does not set _ExecSent.
                 _ExecPercent = (_ExecCurrent * 100) / _ExecSize;
                 if (_ExecPercent >= 100)
                 { 

@@ -118,6 +118,12 @@ namespace BTR_DLL.Tests
             Assert.Equal(1, BTRxfer.SendEXEC("exec.bin"));
             Assert.Equal(0, BTRxfer.SendString("X"));
             WaitFor(() => BTRxfer.ReturnedStrings.Count == 1);
+
+            // An empty exec has nothing to load, so what comes back next is lines again.
+            File.WriteAllText("exec.bin", "");
+            Assert.Equal(0, BTRxfer.SendEXEC("exec.bin"));
+            Assert.Equal(0, BTRxfer.SendString("X"));
+            WaitFor(() => BTRxfer.ReturnedStrings.Count == 2);
         }
 
         [Fact]
