@@ -271,7 +271,7 @@ namespace BTR_DLL
 
             // A line completes when it ends in CR or LF; each line of a read chunk is taken on its
             // own, and text after the chunk's last return stays pending for the next chunk.
-            foreach (string line in Regex.Split(sp_in, @"(?<=\n|\r(?!\n))").Where(line => line != ""))
+            foreach (string line in Regex.Split(sp_in, @"(?<=\n|\r(?!\n))").Where(piece => piece != ""))
             {
                 if (line.EndsWith("\r") || line.EndsWith("\n")) //a return char ends the line
                 {
