@@ -217,7 +217,7 @@ namespace BTR_DLL
                         _ExecCurrent = _ExecCurrent + 8;
                         // Division by zero is not reached for an empty file, because the loop body
                         // only runs when at least one byte was read.
-                        _ExecPercent = (_ExecCurrent * 100) / (int)fs.Length;
+                        _ExecPercent = (_ExecCurrent * 100) / _ExecSize;
                     }
                     // _ExecSent is set only after a full upload of at least one byte, which tells
                     // the receive handler to start counting the echoed bytes.
